@@ -1,0 +1,11 @@
+using System;
+
+namespace belsaRex.zInject
+{
+    
+    public class InjectedAttribute : Attribute
+    {
+        
+    }
+    
+}

@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+namespace belsaRex.zInject
+{
+    public class Injector
+    {
+        public List<string> _injectedMethods;
+
+        public Injector()
+        {
+            _injectedMethods = new List<string>();
+        }
+
+        public List<string> InjectedMethods
+        {
+            get
+            {
+                return new List<string>(_injectedMethods);
+            }
+        }
+
+        public AssemblyDefinition Inject(string assemblyPath)
+        {
+            AppDomain injectionDomain = AppDomain.CreateDomain("InjectionDomain");
+
+            AssemblyDefinition assemblyDef = AssemblyFactory.GetAssembly(assemblyPath);
+
+
+            foreach (ModuleDefinition module in assemblyDef.Modules)
+            {
+
+                foreach (TypeDefinition type in module.Types)
+                {
+                    foreach (MethodDefinition method in type.Methods)
+                    {
+                        CustomAttribute methodAttribute = method.CustomAttributes.Cast<CustomAttribute>().FirstOrDefault();
+
+                        var attributeTypes = method.CustomAttributes.Cast<CustomAttribute>().Select(customAttr => GetCustomAttributeType(customAttr));
+
+                        if (attributeTypes.All(attributeType => attributeType != typeof(belsaRex.zInject.InjectedAttribute)))
+                        {
+                            if (attributeTypes.Any(attributeType => attributeType.IsSubclassOf(typeof(belsaRex.zInject.InjectionAttributeBase))))
+                            {
+                                _injectedMethods.Add(string.Format("{0}.{1}", method.DeclaringType.FullName, method.Name));
+
+                                method.CustomAttributes.Add(new CustomAttribute(
+                                    assemblyDef.MainModule.Import(typeof(belsaRex.zInject.InjectedAttribute).GetConstructor(new Type[] { }))));
+
+                                var ilProcessor = method.Body.CilWorker;
+                                var first = method.Body.Instructions[0];
+
+                                //Inject code before method is executed
+                                var methodNameBeforeExecute = ilProcessor.Create(OpCodes.Ldstr, method.Name);
+                                var thisPointerBeforeExecute = ilProcessor.Create(OpCodes.Ldarg_0);
+
+                                var executeMethodBeforeExecute = ilProcessor.Create(OpCodes.Call,
+                                    assemblyDef.MainModule.Import(typeof(Injector).GetMethod("ExecuteBefore")));
+
+                                ilProcessor.InsertBefore(first, methodNameBeforeExecute);
+                                ilProcessor.InsertBefore(first, thisPointerBeforeExecute);
+                                ilProcessor.InsertBefore(first, executeMethodBeforeExecute);
+
+                                //Inject code after method is executed
+                                var last = method.Body.Instructions[method.Body.Instructions.Count - 1];
+                                var methodNameAfterExecute = ilProcessor.Create(OpCodes.Ldstr, method.Name);
+                                var thisPointerAfterExecute = ilProcessor.Create(OpCodes.Ldarg_0);
+                                var executeMethodAfterExecute = ilProcessor.Create(OpCodes.Call,
+                                    assemblyDef.MainModule.Import(typeof(Injector).GetMethod("ExecuteAfter")));
+
+                                ilProcessor.InsertBefore(last, methodNameAfterExecute);
+                                ilProcessor.InsertBefore(last, thisPointerAfterExecute);
+                                ilProcessor.InsertBefore(last, executeMethodAfterExecute);
+
+                            }
+
+                        }
+                    }
+                }
+            }
+
+
+            return assemblyDef;
+        }
+
+
+
+
+        private static Type GetCustomAttributeType(CustomAttribute customAttr)
+        {
+            string assemblyFullName = string.Empty;
+
+            IMetadataScope scope = customAttr.Constructor.DeclaringType.Scope;
+
+            ModuleDefinition asModule = scope as ModuleDefinition;
+            AssemblyNameReference asAssemblyRef = scope as AssemblyNameReference;
+
+            if (asModule != null)
+            {
+                assemblyFullName = asModule.Assembly.Name.FullName;
+            }
+            else if (asAssemblyRef != null)
+            {
+                assemblyFullName = asAssemblyRef.FullName;
+            }
+            else
+            {
+                throw new Exception("Unable to handle scope type: " + scope.GetType().FullName);
+            }
+
+            var attributeType = Type.GetType(string.Format("{0}, {1}", customAttr.Constructor.DeclaringType.FullName, assemblyFullName, true));
+
+            return attributeType;
+        }
+
+
+        private static object CreateCustomAttributeInstance(CustomAttribute customAttr, List<object> attrParams)
+        {
+            Type attributeType = Type.GetType(customAttr.Constructor.DeclaringType.FullName);
+            object attributeInstance = Activator.CreateInstance(attributeType, attrParams.ToArray());
+            return attributeInstance;
+        }
+
+
+        private static List<object> GetCustomAttributeParameters(CustomAttribute customAttr)
+        {
+            var retList = new List<object>(customAttr.ConstructorParameters.Count);
+
+            foreach (var val in customAttr.ConstructorParameters)
+            {
+                retList.Add(val);
+            }
+
+            return retList;
+
+        }
+        
+        
+        public static void ExecuteBefore(string methodName, object target)
+        {
+            MethodInfo targetMethod = target.GetType().GetMethod(methodName);
+
+            IEnumerable<belsaRex.zInject.InjectionAttributeBase> interceptAttributes = targetMethod.GetCustomAttributes(true)
+                .Where(c => c is belsaRex.zInject.InjectionAttributeBase)
+                .Cast<belsaRex.zInject.InjectionAttributeBase>();
+
+            var beforeAttrs = interceptAttributes.OrderByDescending(ca => ca.Priority);
+
+            foreach (var attrib in beforeAttrs)
+            {
+                attrib.BeforeExecute(methodName, target);
+            }
+        }
+
+        
+        public static void ExecuteAfter(string methodName, object target)
+        {
+            MethodInfo targetMethod = target.GetType().GetMethod(methodName);
+
+            IEnumerable<belsaRex.zInject.InjectionAttributeBase> interceptAttributes = targetMethod.GetCustomAttributes(true)
+                .Where(c => c is belsaRex.zInject.InjectionAttributeBase)
+                .Cast<belsaRex.zInject.InjectionAttributeBase>();
+
+            var afterAttrs = interceptAttributes.OrderBy(ca => ca.Priority);
+
+            foreach (var attrib in afterAttrs)
+            {
+                attrib.AfterExecute(methodName, target);
+            }
+        }
+
+    }
+}
