@@ -28,13 +28,13 @@ namespace belsaRex.zInject
         {
             AppDomain injectionDomain = AppDomain.CreateDomain("InjectionDomain");
 
-            AssemblyDefinition assemblyDef = AssemblyFactory.GetAssembly(assemblyPath);
+            AssemblyDefinition assemblyDef = AssemblyDefinition.ReadAssembly(assemblyPath);
 
 
             foreach (ModuleDefinition module in assemblyDef.Modules)
             {
 
-                foreach (TypeDefinition type in module.Types)
+                foreach (TypeDefinition type in module.GetTypes())
                 {
                     foreach (MethodDefinition method in type.Methods)
                     {
@@ -51,7 +51,7 @@ namespace belsaRex.zInject
                                 method.CustomAttributes.Add(new CustomAttribute(
                                     assemblyDef.MainModule.Import(typeof(belsaRex.zInject.InjectedAttribute).GetConstructor(new Type[] { }))));
 
-                                var ilProcessor = method.Body.CilWorker;
+                                var ilProcessor = method.Body.GetILProcessor();
                                 var first = method.Body.Instructions[0];
 
                                 //Inject code before method is executed
@@ -128,11 +128,11 @@ namespace belsaRex.zInject
 
         private static List<object> GetCustomAttributeParameters(CustomAttribute customAttr)
         {
-            var retList = new List<object>(customAttr.ConstructorParameters.Count);
+            var retList = new List<object>(customAttr.ConstructorArguments.Count);
 
-            foreach (var val in customAttr.ConstructorParameters)
+            foreach (var val in customAttr.ConstructorArguments)
             {
-                retList.Add(val);
+                retList.Add(val.Value);
             }
 
             return retList;
