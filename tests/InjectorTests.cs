@@ -103,6 +103,17 @@ namespace belsaRex.zInject.Tests
         }
 
         [Fact]
+        public void AttributeTypeThatCannotBeLoadedIsReported()
+        {
+            AssemblyDefinition other = AssemblyDefinition.ReadAssembly(TestAssembly);
+            other.MainModule.GetType(typeof(HookAttribute).FullName).Name = "RenamedAttribute";
+            string otherPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
+            other.Write(otherPath);
+
+            Assert.Throws<TypeLoadException>(() => new Injector().Inject(otherPath));
+        }
+
+        [Fact]
         public void WovenAssemblyIsNotWovenAgain()
         {
             var injector = new Injector();

@@ -112,7 +112,7 @@ namespace belsaRex.zInject
                 throw new Exception("Unable to handle scope type: " + scope.GetType().FullName);
             }
 
-            var attributeType = Type.GetType(string.Format("{0}, {1}", customAttr.Constructor.DeclaringType.FullName, assemblyFullName, true));
+            var attributeType = Type.GetType(string.Format("{0}, {1}", customAttr.Constructor.DeclaringType.FullName.Replace('/', '+'), assemblyFullName), true);
 
             return attributeType;
         }
