@@ -62,6 +62,12 @@ namespace belsaRex.zInject.Tests
         }
     }
 
+    public interface IShape
+    {
+        [Hook(1)]
+        void Draw();
+    }
+
     public class InjectorTests
     {
         private static readonly string TestAssembly = typeof(Sample).Assembly.Location;

@@ -38,6 +38,12 @@ namespace belsaRex.zInject
                 {
                     foreach (MethodDefinition method in type.Methods)
                     {
+                        //An abstract or extern method has no code to weave
+                        if (!method.HasBody)
+                        {
+                            continue;
+                        }
+
                         CustomAttribute methodAttribute = method.CustomAttributes.Cast<CustomAttribute>().FirstOrDefault();
 
                         var attributeTypes = method.CustomAttributes.Cast<CustomAttribute>().Select(customAttr => GetCustomAttributeType(customAttr));
