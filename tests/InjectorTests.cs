@@ -41,6 +41,22 @@ namespace belsaRex.zInject.Tests
         public void Run()
         {
             HookAttribute.Calls.Add("body");
+            Log(true);
+            new Inner().Nested();
+        }
+
+        private static void Log(string text)
+        {
+        }
+
+        [Hook(3)]
+        private static void Log(bool early)
+        {
+            if (early)
+            {
+                return;
+            }
+            HookAttribute.Calls.Add("late");
         }
 
         [Obsolete]
@@ -53,7 +69,7 @@ namespace belsaRex.zInject.Tests
             return HookAttribute.Calls.ToArray();
         }
 
-        public class Inner
+        public struct Inner
         {
             [Hook(1)]
             public void Nested()
@@ -94,7 +110,7 @@ namespace belsaRex.zInject.Tests
 
             sample.Run();
 
-            Assert.Equal(new[] { "before 2 Run", "before 1 Run", "body", "after 1 Run", "after 2 Run" }, sample.Calls());
+            Assert.Equal(new[] { "before 2 Run", "before 1 Run", "body", "before 3 Log", "after 3 Log", "before 1 Nested", "after 1 Nested", "after 1 Run", "after 2 Run" }, sample.Calls());
             AppDomain.Unload(domain);
         }
 
@@ -104,7 +120,7 @@ namespace belsaRex.zInject.Tests
             var injector = new Injector();
             injector.Inject(TestAssembly);
 
-            Assert.Equal(new[] { "belsaRex.zInject.Tests.Sample.Run", "belsaRex.zInject.Tests.Sample/Inner.Nested" },
+            Assert.Equal(new[] { "belsaRex.zInject.Tests.Sample.Log", "belsaRex.zInject.Tests.Sample.Run", "belsaRex.zInject.Tests.Sample/Inner.Nested" },
                 injector.InjectedMethods.OrderBy(name => name));
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 namespace belsaRex.zInject
 {
@@ -58,29 +59,61 @@ namespace belsaRex.zInject
                                     assemblyDef.MainModule.Import(typeof(belsaRex.zInject.InjectedAttribute).GetConstructor(new Type[] { }))));
 
                                 var ilProcessor = method.Body.GetILProcessor();
+                                //Long branches while code is inserted, short ones again at the end, so no short branch overflows
+                                method.Body.SimplifyMacros();
                                 var first = method.Body.Instructions[0];
+                                //A struct's method has the address of its instance in argument 0: the hooks get a boxed copy
+                                TypeReference thisType = method.DeclaringType.HasGenericParameters ? method.DeclaringType.MakeGenericInstanceType(method.DeclaringType.GenericParameters.ToArray()) : (TypeReference)method.DeclaringType;
 
                                 //Inject code before method is executed
                                 var methodNameBeforeExecute = ilProcessor.Create(OpCodes.Ldstr, method.Name);
-                                var thisPointerBeforeExecute = ilProcessor.Create(OpCodes.Ldarg_0);
+                                var thisPointerBeforeExecute = ilProcessor.Create(method.IsStatic ? OpCodes.Ldnull : OpCodes.Ldarg_0);
+                                //The method and its type, so that ExecuteBefore finds this very method, whatever its overloads and access
+                                var methodHandleBeforeExecute = ilProcessor.Create(OpCodes.Ldtoken, method);
+                                var typeHandleBeforeExecute = ilProcessor.Create(OpCodes.Ldtoken, method.DeclaringType);
 
                                 var executeMethodBeforeExecute = ilProcessor.Create(OpCodes.Call,
                                     assemblyDef.MainModule.Import(typeof(Injector).GetMethod("ExecuteBefore")));
 
                                 ilProcessor.InsertBefore(first, methodNameBeforeExecute);
                                 ilProcessor.InsertBefore(first, thisPointerBeforeExecute);
+                                if (method.DeclaringType.IsValueType && !method.IsStatic)
+                                {
+                                    ilProcessor.InsertBefore(first, ilProcessor.Create(OpCodes.Ldobj, thisType));
+                                    ilProcessor.InsertBefore(first, ilProcessor.Create(OpCodes.Box, thisType));
+                                }
+                                ilProcessor.InsertBefore(first, methodHandleBeforeExecute);
+                                ilProcessor.InsertBefore(first, typeHandleBeforeExecute);
                                 ilProcessor.InsertBefore(first, executeMethodBeforeExecute);
 
                                 //Inject code after method is executed
-                                var last = method.Body.Instructions[method.Body.Instructions.Count - 1];
-                                var methodNameAfterExecute = ilProcessor.Create(OpCodes.Ldstr, method.Name);
-                                var thisPointerAfterExecute = ilProcessor.Create(OpCodes.Ldarg_0);
-                                var executeMethodAfterExecute = ilProcessor.Create(OpCodes.Call,
-                                    assemblyDef.MainModule.Import(typeof(Injector).GetMethod("ExecuteAfter")));
+                                //before each return: the return becomes a nop that runs into the injected code and a new return,
+                                //so what jumped to the return runs it too
+                                foreach (var ret in method.Body.Instructions.Where(instruction => instruction.OpCode == OpCodes.Ret).ToList())
+                                {
+                                    var last = ilProcessor.Create(OpCodes.Ret);
+                                    ilProcessor.InsertAfter(ret, last);
+                                    ret.OpCode = OpCodes.Nop;
 
-                                ilProcessor.InsertBefore(last, methodNameAfterExecute);
-                                ilProcessor.InsertBefore(last, thisPointerAfterExecute);
-                                ilProcessor.InsertBefore(last, executeMethodAfterExecute);
+                                    var methodNameAfterExecute = ilProcessor.Create(OpCodes.Ldstr, method.Name);
+                                    var thisPointerAfterExecute = ilProcessor.Create(method.IsStatic ? OpCodes.Ldnull : OpCodes.Ldarg_0);
+                                    var methodHandleAfterExecute = ilProcessor.Create(OpCodes.Ldtoken, method);
+                                    var typeHandleAfterExecute = ilProcessor.Create(OpCodes.Ldtoken, method.DeclaringType);
+                                    var executeMethodAfterExecute = ilProcessor.Create(OpCodes.Call,
+                                        assemblyDef.MainModule.Import(typeof(Injector).GetMethod("ExecuteAfter")));
+
+                                    ilProcessor.InsertBefore(last, methodNameAfterExecute);
+                                    ilProcessor.InsertBefore(last, thisPointerAfterExecute);
+                                    if (method.DeclaringType.IsValueType && !method.IsStatic)
+                                    {
+                                        ilProcessor.InsertBefore(last, ilProcessor.Create(OpCodes.Ldobj, thisType));
+                                        ilProcessor.InsertBefore(last, ilProcessor.Create(OpCodes.Box, thisType));
+                                    }
+                                    ilProcessor.InsertBefore(last, methodHandleAfterExecute);
+                                    ilProcessor.InsertBefore(last, typeHandleAfterExecute);
+                                    ilProcessor.InsertBefore(last, executeMethodAfterExecute);
+                                }
+                                method.Body.OptimizeMacros();
 
                             }
 
@@ -146,9 +179,9 @@ namespace belsaRex.zInject
         }
         
         
-        public static void ExecuteBefore(string methodName, object target)
+        public static void ExecuteBefore(string methodName, object target, RuntimeMethodHandle methodHandle, RuntimeTypeHandle typeHandle)
         {
-            MethodInfo targetMethod = target.GetType().GetMethod(methodName);
+            MethodBase targetMethod = MethodBase.GetMethodFromHandle(methodHandle, typeHandle);
 
             IEnumerable<belsaRex.zInject.InjectionAttributeBase> interceptAttributes = targetMethod.GetCustomAttributes(true)
                 .Where(c => c is belsaRex.zInject.InjectionAttributeBase)
@@ -163,9 +196,9 @@ namespace belsaRex.zInject
         }
 
         
-        public static void ExecuteAfter(string methodName, object target)
+        public static void ExecuteAfter(string methodName, object target, RuntimeMethodHandle methodHandle, RuntimeTypeHandle typeHandle)
         {
-            MethodInfo targetMethod = target.GetType().GetMethod(methodName);
+            MethodBase targetMethod = MethodBase.GetMethodFromHandle(methodHandle, typeHandle);
 
             IEnumerable<belsaRex.zInject.InjectionAttributeBase> interceptAttributes = targetMethod.GetCustomAttributes(true)
                 .Where(c => c is belsaRex.zInject.InjectionAttributeBase)
