@@ -35,6 +35,12 @@ namespace Example
                 return;
             }
 
+            if (args.Length == 1)
+            {
+                Console.Error.WriteLine("usage: mono Example.exe [assembly woven-assembly]");
+                Environment.Exit(1);
+            }
+
             var injector = new Injector();
             injector.Inject(args[0]).Write(args[1]);
 
